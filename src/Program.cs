@@ -41,9 +41,9 @@ namespace TIAOpenness_Template_Project
         {
             // Set correct version of TIA Portal!
             string TiaPortal = "V17";
-            // Takes the first "Portal *" folder under the Siemens install path and the PublicAPI
-            // subfolder for the chosen version. This throws if no such folder exists.
-            opennessDll = Directory.GetDirectories(@"C:\Program Files\Siemens\Automation\", "Portal *")[0] + @"\PublicAPI\" + TiaPortal + "\\Siemens.Engineering.dll";
+            // Takes the "Portal " folder of the chosen version under the Siemens install path and its
+            // PublicAPI subfolder. This throws if no such folder exists.
+            opennessDll = Directory.GetDirectories(@"C:\Program Files\Siemens\Automation\", "Portal " + TiaPortal)[0] + @"\PublicAPI\" + TiaPortal + "\\Siemens.Engineering.dll";
 
             // Must be registered before Work is called, because Work is the first method that uses
             // Openness types.

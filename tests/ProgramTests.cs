@@ -55,7 +55,13 @@ namespace TIAOpenness_Template_Project.Tests
         [Fact]
         public void MirrorsEveryItemOntoANewScreen()
         {
+            foreach (string older in new[] { "Portal V14", "Portal V15", "Portal V16" })
+            {
+                Directory.CreateDirectory(Path.Combine(Folder, @"C:\Program Files\Siemens\Automation\", older));
+            }
             XDocument result = Run(Hmi("<HmiScreen Name='Screen_100Objects_Mirrored' Width='1920'><HmiCircle Name='Stale'/></HmiScreen>"));
+            FieldInfo opennessDll = Assembly.Load("Program").GetType("TIAOpenness_Template_Project.Program").GetField("opennessDll", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True(File.Exists((string)opennessDll.GetValue(null)));
 
             XElement[] screens = result.Descendants("HmiScreen").ToArray();
             Assert.Equal(new[] { "Screen_100Objects", "Screen_100Objects_Mirrored" }, screens.Select(s => (string)s.Attribute("Name")));
