@@ -16,6 +16,8 @@ namespace TIAOpenness_Template_Project.Tests
 
         private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
+        private static readonly Type ProgramType = Assembly.Load("Program").GetType("TIAOpenness_Template_Project.Program");
+
         /// <summary>
         /// Writes the project (none when null), runs Main and reads the file back.
         /// </summary>
@@ -29,7 +31,7 @@ namespace TIAOpenness_Template_Project.Tests
             }
             Environment.CurrentDirectory = Folder;
             Environment.SetEnvironmentVariable("TIA_PORTAL_FILE", file);
-            MethodInfo main = Assembly.Load("Program").GetType("TIAOpenness_Template_Project.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo main = ProgramType.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             try
             {
                 main.Invoke(null, new object[] { new string[0] });
@@ -60,7 +62,7 @@ namespace TIAOpenness_Template_Project.Tests
                 Directory.CreateDirectory(Path.Combine(Folder, @"C:\Program Files\Siemens\Automation\", older));
             }
             XDocument result = Run(Hmi("<HmiScreen Name='Screen_100Objects_Mirrored' Width='1920'><HmiCircle Name='Stale'/></HmiScreen>"));
-            FieldInfo opennessDll = Assembly.Load("Program").GetType("TIAOpenness_Template_Project.Program").GetField("opennessDll", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo opennessDll = ProgramType.GetField("opennessDll", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.True(File.Exists((string)opennessDll.GetValue(null)));
 
             XElement[] screens = result.Descendants("HmiScreen").ToArray();
