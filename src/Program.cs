@@ -41,7 +41,7 @@ namespace TIAOpenness_Template_Project
         {
             // Set correct version of TIA Portal!
             string TiaPortal = "V17";
-            // Takes the "Portal " folder of the chosen version under the Siemens install path and its
+            // Takes the "Portal V17" folder (the chosen version) under the Siemens install path and its
             // PublicAPI subfolder. This throws if no such folder exists.
             opennessDll = Directory.GetDirectories(@"C:\Program Files\Siemens\Automation\", "Portal " + TiaPortal)[0] + @"\PublicAPI\" + TiaPortal + "\\Siemens.Engineering.dll";
 
