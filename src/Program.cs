@@ -154,7 +154,7 @@ namespace TIAOpenness_Template_Project
 
                     hmiScreenItemBase.SetAttribute("Left", neu_left);
                     hmiScreenItemBase.SetAttribute("Top", top);
-                    hmiScreenItemBase.SetAttribute("BackColor", (object)backcolor);
+                    hmiScreenItemBase.SetAttribute("BackColor", backcolor);
 
                     Console.WriteLine(@"Item: " + i + " DONE");
                 }
