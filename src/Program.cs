@@ -101,7 +101,6 @@ namespace TIAOpenness_Template_Project
                         scriptDynamization.Async = true;
                         scriptDynamization.GlobalDefinitionAreaScriptCode = "Add(parameter1,parameter2)";
                         scriptDynamization.ScriptCode = " \r\n\r\nvar value; \r\n\r\nlet tag1 = Tags('Tag_1'); \r\n\r\nlet tagValue1 = tag1.Read(); \r\n\r\nHMIRuntime.Trace('value of MyTag1: ' + tagValue1); \r\n\r\nreturn value; ";
-                        DynamizationTrigger dynamizationTrigger = scriptDynamization.Trigger;
                     }
                 }
 

@@ -212,10 +212,6 @@ namespace Siemens.Engineering.HmiUnified.UI.Dynamization
         Tag
     }
 
-    public class DynamizationTrigger
-    {
-    }
-
     public class DynamizationBase
     {
         internal XElement Element;
@@ -233,7 +229,5 @@ namespace Siemens.Engineering.HmiUnified.UI.Dynamization.Script
         public string GlobalDefinitionAreaScriptCode { set => Element.SetAttributeValue("GlobalDefinitionAreaScriptCode", value); }
 
         public string ScriptCode { set => Element.SetAttributeValue("ScriptCode", value); }
-
-        public DynamizationTrigger Trigger => new DynamizationTrigger();
     }
 }
