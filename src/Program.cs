@@ -40,10 +40,10 @@ namespace TIAOpenness_Template_Project
         static void Main(string[] args)
         {
             // Set correct version of TIA Portal!
-            string TiaPortal = "V17";
+            string tiaPortalVersion = "V17";
             // Takes the "Portal V17" folder (the chosen version) under the Siemens install path and its
             // PublicAPI subfolder. This throws if no such folder exists.
-            opennessDll = Directory.GetDirectories(@"C:\Program Files\Siemens\Automation\", "Portal " + TiaPortal)[0] + @"\PublicAPI\" + TiaPortal + "\\Siemens.Engineering.dll";
+            opennessDll = Directory.GetDirectories(@"C:\Program Files\Siemens\Automation\", "Portal " + tiaPortalVersion)[0] + @"\PublicAPI\" + tiaPortalVersion + "\\Siemens.Engineering.dll";
 
             // Must be registered before Work is called, because Work is the first method that uses
             // Openness types.
